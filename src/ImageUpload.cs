@@ -24,6 +24,36 @@ public class ParsedImageFile
     public string dataText;
 }
 
+public class ParsedFontFile
+{
+    public string name;
+    public int width;
+    public int height;
+    public int size;
+
+    public List<string> rows = new List<string>();
+    public List<byte> fontBytes = new List<byte>();
+}
+
+public enum ResponseType
+{
+    Ack,
+    Done,
+    Retry,
+    Fail,
+    UploadMode,
+    Unknown,
+    Timeout
+}
+
+// A chip's answer: [code][seq][payload...]
+public class Response
+{
+    public ResponseType Type;
+    public byte Seq;
+    public byte[] Payload;
+}
+
 public class ImageUpload : MonoBehaviour
 {
     public TMP_InputField imagePathInput;
@@ -662,9 +692,9 @@ public class ImageUpload : MonoBehaviour
 
     public void OnCleanFontData()
     {
-        string raw = codeInput.text;              // Original textbox content
+        string raw = fontDataInput.text;          // Original textbox content
         string cleaned = CleanFontData(raw);      // Clean it in C#
-        codeInput.text = cleaned;                 // Overwrite textbox with cleaned data
+        fontDataInput.text = cleaned;             // Overwrite textbox with cleaned data
     }
 
     private byte[] BuildFontMetadata(string name, int width, int height,
@@ -738,11 +768,11 @@ public class ImageUpload : MonoBehaviour
 
         // ------------- 1) Build metadata + data -------------
 
-        string name = nameInput.text;
-        int width = int.Parse(widthInput.text);
-        int height = int.Parse(heightInput.text);
+        string name = fontNameInput.text;
+        int width = int.Parse(fontWidthInput.text);
+        int height = int.Parse(fontHeightInput.text);
 
-        string cleaned = CleanFontData(codeInput.text);
+        string cleaned = CleanFontData(fontDataInput.text);
         byte[] px = BuildFontPixelBytesFrom(cleaned);
 
         int glyphs = px.Length / height;

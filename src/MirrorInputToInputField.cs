@@ -14,6 +14,7 @@ public class MirrorInputToInputField : MonoBehaviour
 
         target.readOnly = true;
         target.SetTextWithoutNotify(source.text);
+        source.onValueChanged.AddListener(OnSourceChanged);
     }
 
     void OnDestroy()
