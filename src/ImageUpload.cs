@@ -414,7 +414,7 @@ public class ImageUpload : MonoBehaviour
         // ------------------------------------------------------------
 
         // STEP 1: DATA_BEGIN (length)
-        byte[] lenBytes2 = BitConverter.GetBytes((ushort)pixel.Length);
+        byte[] lenBytes2 = BitConverter.GetBytes(pixelLen);
         byte s4 = NextSeq();
         SendCOBSPacket(s4, 0xA3, lenBytes2);
         r = WaitForResponse(s4, new byte[] { 0xB2, 0xB3 }, 1500);
@@ -612,7 +612,8 @@ public class ImageUpload : MonoBehaviour
             {
                 font.rows.Add(line);
 
-                var tokens = line.Split(',', StringSplitOptions.RemoveEmptyEntries);
+                int c = line.IndexOf("//");
+                var tokens = (c >= 0 ? line.Substring(0, c) : line).Split(',', StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (var t in tokens)
                 {
@@ -684,6 +685,9 @@ public class ImageUpload : MonoBehaviour
                     if (bits.Length == 8)
                         finalBitmask.Add(bits);
                 }
+                // Or a bare "10101010" line, as OnCleanFontData leaves them
+                else if (s.Length == 8 && s.Trim('0', '1').Length == 0)
+                    finalBitmask.Add(s);
             }
         }
 

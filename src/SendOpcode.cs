@@ -105,6 +105,6 @@ public class SendOpcode : MonoBehaviour
 
     public void AddOpcodeEndFunc()
     {
-        CodeInput.text += "ENDFUNC";
+        CodeInput.text += "ENDFUNC" + '\n';
     }
 }

@@ -98,7 +98,8 @@ public class TMP_ContextMenu : MonoBehaviour
 
     public void Hide()
     {
-        if (menuCanvas) menuCanvas.gameObject.SetActive(false);
+        if (menuPanel) menuPanel.gameObject.SetActive(false);
+        if (menuCanvas && menuCanvas != inputCanvas) menuCanvas.gameObject.SetActive(false);
     }
 
     void PositionPanelAtMouse()

@@ -16,7 +16,7 @@ public static class Scene
 {
     public const string ImageTxt = "name=logo\nwidth=4\nheight=2\nsize=8\n[data]\n3 248 0\n2 7 224\n3 0 31\n";
     public const string FontTxt = "name=tiny\nwidth=8\nheight=2\nsize=4\n[data]\n// 0b11111111 is no glyph\n"
-        + "0b00011000, 0b00100100, // 0x41 'A'\n0b101, 0b01111110, 0b01000010, // 0x42 'B'\n";
+        + "0b00011000, 0b00100100, // 0x41 'A'\n0b101, 0b01111110, 0b01000010 // 0x42 'B'\n";
 
     public static string Write(string text)
     {
@@ -94,6 +94,11 @@ public class ChipTests : IClassFixture<ChipFixture>
         meta[35] = 2;
         meta[36] = (byte)pixels.Length;
         Assert.Equal(meta.Concat(pixels), File.ReadAllBytes(Path.Combine(chip.OutDir, "logo.image")));
+
+        // More than 65535 bytes of runs
+        p.Run("click OK", "set Name big", "set Data " + string.Concat(Enumerable.Repeat("1 2 3\\n", 21846)), "click UploadImage");
+        Assert.Equal("Image upload complete!", p.Message());
+        Assert.Equal(128 + 65538, new FileInfo(Path.Combine(chip.OutDir, "big.image")).Length);
     }
 
     [Fact]
@@ -109,6 +114,10 @@ public class ChipTests : IClassFixture<ChipFixture>
         Assert.Equal("tiny", Encoding.ASCII.GetString(file, 2, 4));
         Assert.Equal(new byte[] { 8, 2, 4, 0, 0, 0, 2, 2 }, file.Skip(34).Take(8));   // width, height, size, glyphs, bytes each
         Assert.Equal(new byte[] { 0x18, 0x24, 0x7E, 0x42 }, file.Skip(128));
+
+        // Cleaned first: the same glyphs
+        p.Run("click OK", "click CleanFont", "click UploadFont");
+        Assert.Equal(file, File.ReadAllBytes(Path.Combine(chip.OutDir, "tiny.font")));
     }
 
     [Fact]
@@ -188,7 +197,7 @@ public class ScreenTests
 
         p.Run("click Opcodes", "set Arg1 12", "set Arg2 zz", "click AddOpcode", "click Opcodes", "set Arg1 main",
             "click AddOpcodeFunc", "click AddOpcodeEndFunc");
-        Assert.Equal("ADD #R3 0x1F 0x5\nADD 0xC 0x0 0x0\nFUNC main\nENDFUNC", p.Text("Code"));
+        Assert.Equal("ADD #R3 0x1F 0x5\nADD 0xC 0x0 0x0\nFUNC main\nENDFUNC\n", p.Text("Code"));
         Assert.Equal("", p.Text("Arg1"));
         Assert.False(p.Find("OpPanel").activeSelf);
     }
@@ -261,6 +270,15 @@ public class ScreenTests
         Assert.False(menu.activeSelf);
         p.Run("mouse 1 100 300", "mouse 0 900 600");
         Assert.False(menu.activeSelf);
+
+        // A menu on the input's own canvas: hiding it leaves the canvas shown
+        var cm = p.Get<TMP_ContextMenu>("Code");
+        cm.menuCanvas = cm.inputCanvas;
+        cm.menuPanel.SetParent(cm.inputCanvas.transform, false);
+        p.Run("mouse 1 100 300");
+        Assert.True(cm.menuPanel.gameObject.activeInHierarchy);
+        p.Run("key Escape");
+        Assert.Equal(new[] { true, false }, new[] { cm.inputCanvas.gameObject.activeSelf, cm.menuPanel.gameObject.activeSelf });
     }
 
     [Fact]

@@ -65,8 +65,8 @@ static class Chip
         switch (step % 3)
         {
             case 0:
-                if (payload.Length != 2) return false;
-                item.announced[part] = payload[0] | payload[1] << 8;
+                if (payload.Length != 2 && payload.Length != 4) return false;   // u16 or u32, little-endian
+                item.announced[part] = payload.Select((x, i) => x << 8 * i).Sum();
                 got.Clear();
                 return true;
             case 1:
