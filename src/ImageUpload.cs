@@ -373,8 +373,8 @@ public class ImageUpload : MonoBehaviour
         // STEP 1: META_BEGIN
         byte[] lenBytes = BitConverter.GetBytes((ushort)meta.Length);
         byte s1 = NextSeq();
-        SendCOBSPacket(s1, 0xA0, lenBytes);
-        var r = WaitForResponse(s1, new byte[] { 0xB2, 0xB3 }, 1500);
+        SendCOBSPacket(s1, CMD_IMG_META_BEGIN, lenBytes);
+        var r = WaitForResponse(s1, new byte[] { RESP_DONE, RESP_FAIL }, 1500);
         if (r.Type != ResponseType.Done)
         {
             ShowModal("Failed: IMG_META_BEGIN");
@@ -390,8 +390,8 @@ public class ImageUpload : MonoBehaviour
             Array.Copy(meta, i, chunk, 0, len);
 
             byte s2 = NextSeq();
-            SendCOBSPacket(s2, 0xA1, chunk);
-            r = WaitForResponse(s2, new byte[] { 0xB2, 0xB3 }, 1500);
+            SendCOBSPacket(s2, CMD_IMG_META_CHUNK, chunk);
+            r = WaitForResponse(s2, new byte[] { RESP_DONE, RESP_FAIL }, 1500);
             if (r.Type != ResponseType.Done)
             {
                 ShowModal($"Failed: META_CHUNK @ {i}");
@@ -401,8 +401,8 @@ public class ImageUpload : MonoBehaviour
 
         // STEP 3: META_SAVE
         byte s3 = NextSeq();
-        SendCOBSPacket(s3, 0xA2, Array.Empty<byte>());
-        r = WaitForResponse(s3, new byte[] { 0xB2, 0xB3 }, 1500);
+        SendCOBSPacket(s3, CMD_IMG_META_SAVE, Array.Empty<byte>());
+        r = WaitForResponse(s3, new byte[] { RESP_DONE, RESP_FAIL }, 1500);
         if (r.Type != ResponseType.Done)
         {
             ShowModal("Failed: IMG_META_SAVE");
@@ -416,8 +416,8 @@ public class ImageUpload : MonoBehaviour
         // STEP 1: DATA_BEGIN (length)
         byte[] lenBytes2 = BitConverter.GetBytes(pixelLen);
         byte s4 = NextSeq();
-        SendCOBSPacket(s4, 0xA3, lenBytes2);
-        r = WaitForResponse(s4, new byte[] { 0xB2, 0xB3 }, 1500);
+        SendCOBSPacket(s4, CMD_IMG_DATA_BEGIN, lenBytes2);
+        r = WaitForResponse(s4, new byte[] { RESP_DONE, RESP_FAIL }, 1500);
         if (r.Type != ResponseType.Done)
         {
             ShowModal("Failed: IMG_DATA_BEGIN");
@@ -432,8 +432,8 @@ public class ImageUpload : MonoBehaviour
             Array.Copy(pixel, i, chunk, 0, len);
 
             byte s5 = NextSeq();
-            SendCOBSPacket(s5, 0xA4, chunk);
-            r = WaitForResponse(s5, new byte[] { 0xB2, 0xB3 }, 1500);
+            SendCOBSPacket(s5, CMD_IMG_DATA_CHUNK, chunk);
+            r = WaitForResponse(s5, new byte[] { RESP_DONE, RESP_FAIL }, 1500);
             if (r.Type != ResponseType.Done)
             {
                 ShowModal($"Failed: DATA_CHUNK @ {i}");
@@ -443,8 +443,8 @@ public class ImageUpload : MonoBehaviour
 
         // STEP 3: DATA_SAVE
         byte s6 = NextSeq();
-        SendCOBSPacket(s6, 0xA5, Array.Empty<byte>());
-        r = WaitForResponse(s6, new byte[] { 0xB2, 0xB3 }, 1500);
+        SendCOBSPacket(s6, CMD_IMG_DATA_SAVE, Array.Empty<byte>());
+        r = WaitForResponse(s6, new byte[] { RESP_DONE, RESP_FAIL }, 1500);
         if (r.Type != ResponseType.Done)
         {
             ShowModal("Failed: IMG_DATA_SAVE");
@@ -786,8 +786,8 @@ public class ImageUpload : MonoBehaviour
         int metaTotal = 128;
         byte s1 = NextSeq();
         byte[] lenBytes = BitConverter.GetBytes((ushort)metaTotal);
-        SendCOBSPacket(s1, 0xC0, lenBytes);
-        var r = WaitForResponse(s1, new byte[] { 0xB0, 0xB2 }, 2000);
+        SendCOBSPacket(s1, CMD_FONT_META_BEGIN, lenBytes);
+        var r = WaitForResponse(s1, new byte[] { RESP_ACK, RESP_DONE }, 2000);
         if (r.Type != ResponseType.Done)
         {
             ShowModal("Font metadata begin failed.");
@@ -803,8 +803,8 @@ public class ImageUpload : MonoBehaviour
             Array.Copy(meta, i, chunk, 0, len);
 
             s1 = NextSeq();
-            SendCOBSPacket(s1, 0xC1, chunk);
-            r = WaitForResponse(s1, new byte[] { 0xB0, 0xB2 }, 2000);
+            SendCOBSPacket(s1, CMD_FONT_META_CHUNK, chunk);
+            r = WaitForResponse(s1, new byte[] { RESP_ACK, RESP_DONE }, 2000);
             if (r.Type != ResponseType.Done)
             {
                 ShowModal($"Font metadata chunk failed @ {i}");
@@ -814,8 +814,8 @@ public class ImageUpload : MonoBehaviour
 
         // ------------- 4) META_SAVE -------------
         s1 = NextSeq();
-        SendCOBSPacket(s1, 0xC2, Array.Empty<byte>());
-        r = WaitForResponse(s1, new byte[] { 0xB0, 0xB2 }, 2000);
+        SendCOBSPacket(s1, CMD_FONT_META_SAVE, Array.Empty<byte>());
+        r = WaitForResponse(s1, new byte[] { RESP_ACK, RESP_DONE }, 2000);
         if (r.Type != ResponseType.Done)
         {
             ShowModal("Font metadata save failed.");
@@ -826,8 +826,8 @@ public class ImageUpload : MonoBehaviour
         ushort pxLen = (ushort)px.Length;
         s1 = NextSeq();
         byte[] pxLenBytes = BitConverter.GetBytes(pxLen);
-        SendCOBSPacket(s1, 0xC3, pxLenBytes);
-        r = WaitForResponse(s1, new byte[] { 0xB0, 0xB2 }, 2000);
+        SendCOBSPacket(s1, CMD_FONT_DATA_BEGIN, pxLenBytes);
+        r = WaitForResponse(s1, new byte[] { RESP_ACK, RESP_DONE }, 2000);
         if (r.Type != ResponseType.Done)
         {
             ShowModal("Font data begin failed.");
@@ -842,8 +842,8 @@ public class ImageUpload : MonoBehaviour
             Array.Copy(px, i, chunk, 0, len);
 
             s1 = NextSeq();
-            SendCOBSPacket(s1, 0xC4, chunk);
-            r = WaitForResponse(s1, new byte[] { 0xB0, 0xB2 }, 2000);
+            SendCOBSPacket(s1, CMD_FONT_DATA_CHUNK, chunk);
+            r = WaitForResponse(s1, new byte[] { RESP_ACK, RESP_DONE }, 2000);
             if (r.Type != ResponseType.Done)
             {
                 ShowModal($"Font data chunk failed @ {i}");
@@ -853,8 +853,8 @@ public class ImageUpload : MonoBehaviour
 
         // ------------- 7) DATA_SAVE -------------
         s1 = NextSeq();
-        SendCOBSPacket(s1, 0xC5, Array.Empty<byte>());
-        r = WaitForResponse(s1, new byte[] { 0xB0, 0xB2 }, 2000);
+        SendCOBSPacket(s1, CMD_FONT_DATA_SAVE, Array.Empty<byte>());
+        r = WaitForResponse(s1, new byte[] { RESP_ACK, RESP_DONE }, 2000);
         if (r.Type != ResponseType.Done)
         {
             ShowModal("Font data save failed.");
