@@ -166,7 +166,7 @@ public class ImageUpload : MonoBehaviour
                 serial = null;
             }
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             Debug.LogWarning("CloseSerial error: " + e.Message);
             serial = null;
@@ -196,7 +196,7 @@ public class ImageUpload : MonoBehaviour
             Debug.Log("Connected to " + port);
             return true;
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             Debug.LogWarning("OpenSerial failed: " + e.Message);
             CloseSerial();
@@ -1078,8 +1078,7 @@ public class ImageUpload : MonoBehaviour
     {
         if (modalPrefab != null)
         {
-            GameObject parent = modalParent;
-            Modal m = Instantiate(modalPrefab, parent.GetComponent<RectTransform>());
+            Modal m = Instantiate(modalPrefab, modalParent.GetComponent<RectTransform>());
             m.ShowMessage(message, showCancel, onResult);
             return;
         }
@@ -1134,7 +1133,7 @@ public class ImageUpload : MonoBehaviour
 
     public Response WaitForResponse(byte seq, byte[] expectedCodes, int timeoutMs = 3000)
     {
-        System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
+        Stopwatch sw = Stopwatch.StartNew();
 
         while (sw.ElapsedMilliseconds < timeoutMs)
         {
@@ -1146,7 +1145,7 @@ public class ImageUpload : MonoBehaviour
                 try
                 {
                     frame = ReadCOBSFrame();
-                    UnityEngine.Debug.Log("RAW RESPONSE: " + System.BitConverter.ToString(frame));
+                    Debug.Log("RAW RESPONSE: " + BitConverter.ToString(frame));
                 }
                 catch
                 {

@@ -61,19 +61,10 @@ public class SendOpcode : MonoBehaviour
 
 
 
-        // --- Get text from input fields ---
-        string txtA = "";
-        string txtB = "";
-        string txtC = "";
-        string txtArg1 = arg1.text;
-        string txtArg2 = arg2.text;
-        string txtArg3 = arg3.text;
-
-
-        // ---- Apply parsing rules ----
-        txtA = ParseArg(txtArg1, tog1.isOn);
-        txtB = ParseArg(txtArg2, tog2.isOn);
-        txtC = ParseArg(txtArg3, tog3.isOn);
+        // ---- Apply parsing rules to the input fields ----
+        string txtA = ParseArg(arg1.text, tog1.isOn);
+        string txtB = ParseArg(arg2.text, tog2.isOn);
+        string txtC = ParseArg(arg3.text, tog3.isOn);
 
         CodeInput.text += arg_panel.OpcodeStr + " " + txtA + " " + txtB + " " + txtC + '\n';
 
@@ -90,11 +81,7 @@ public class SendOpcode : MonoBehaviour
 
     public void AddOpcodeFunc()
     {
-        // --- Get text from input fields ---
-        string txtArg1 = arg1.text;
-
-
-        CodeInput.text += func_panel.OpcodeStr + " " + txtArg1 + '\n';
+        CodeInput.text += func_panel.OpcodeStr + " " + arg1.text + '\n';
 
         // Clear inputs after adding
         arg1.text = "";
