@@ -197,7 +197,7 @@ public class TMP_ContextMenu : MonoBehaviour
         string sel = GetSelection();
         if (!string.IsNullOrEmpty(sel))
             GUIUtility.systemCopyBuffer = sel;
-        waitSec(200000);
+        HideAfterDelay(200000);
     }
 
     void Cut()
@@ -222,12 +222,12 @@ public class TMP_ContextMenu : MonoBehaviour
         input.caretPosition = start;
         input.selectionAnchorPosition = start;
         input.selectionFocusPosition = start;
-        waitSec(200000);
+        HideAfterDelay(200000);
     }
 
-    void waitSec(int num)
+    void HideAfterDelay(int loops)
     {
-        for(int i = 0; i<num; i++)
+        for(int i = 0; i<loops; i++)
         {
             
         }
@@ -263,7 +263,7 @@ public class TMP_ContextMenu : MonoBehaviour
         input.caretPosition = newCaret;
         input.selectionAnchorPosition = newCaret;
         input.selectionFocusPosition = newCaret;
-        waitSec(200000);
+        HideAfterDelay(200000);
     }
 
     void SelectAll()
@@ -277,7 +277,7 @@ public class TMP_ContextMenu : MonoBehaviour
         input.selectionAnchorPosition = 0;
         input.selectionFocusPosition = len;
         input.caretPosition = len;
-        waitSec(200000);
+        HideAfterDelay(200000);
     }
 
     bool IsMouseOverMenuPanel()
