@@ -259,13 +259,13 @@ public class ImageUpload : MonoBehaviour
 
     public void OnChooseImageFile()
     {
-        string[] fileView = WindowsFileBrowser.OpenFilePanel("Select Image TXT", "", "txt");
-        if (fileView.Length == 0) return;
+        string[] paths = WindowsFileBrowser.OpenFilePanel("Select Image TXT", "", "txt");
+        if (paths.Length == 0) return;
 
-        if (fileView.Length > 0)
+        if (paths.Length > 0)
         {
-            imagePathInput.text = fileView[0];
-            ParsedImageFile img = LoadImageTxt(fileView[0]);
+            imagePathInput.text = paths[0];
+            ParsedImageFile img = LoadImageTxt(paths[0]);
             LoadImageUI(img);
         }
     }
@@ -495,10 +495,10 @@ public class ImageUpload : MonoBehaviour
         for (int i = 0; i < img.pixelData.Count; i += 3)
         {
             byte count = img.pixelData[i];   // N
-            byte RedChannel = img.pixelData[i + 1];   // R
-            byte GreenChannel = img.pixelData[i + 2];   // G
+            byte highByte = img.pixelData[i + 1];   // R
+            byte lowByte = img.pixelData[i + 2];   // G
 
-            ushort pixel565 = (ushort)((RedChannel << 8) | GreenChannel);
+            ushort pixel565 = (ushort)((highByte << 8) | lowByte);
 
             byte r5 = (byte)((pixel565 >> 11) & 0x1F);
             byte g6 = (byte)((pixel565 >> 5) & 0x3F);
@@ -633,13 +633,13 @@ public class ImageUpload : MonoBehaviour
 
     public void OnChooseFontFile()
     {
-        string[] fileView = WindowsFileBrowser.OpenFilePanel("Choose Font TXT", "", "txt");
-        if (fileView.Length == 0) return;
+        string[] paths = WindowsFileBrowser.OpenFilePanel("Choose Font TXT", "", "txt");
+        if (paths.Length == 0) return;
 
-        if (fileView.Length > 0)
+        if (paths.Length > 0)
         {
-            fontPathInput.text = fileView[0];
-            ParsedFontFile font = LoadFontTxt(fileView[0]);
+            fontPathInput.text = paths[0];
+            ParsedFontFile font = LoadFontTxt(paths[0]);
             LoadFontUI(font);
         }
     }
