@@ -471,7 +471,7 @@ public class ImageUpload : MonoBehaviour
                     byte.TryParse(parts[1], out byte R) &&
                     byte.TryParse(parts[2], out byte G))
                 {
-                    // ---- NEW RGB565 FORMAT (3 bytes total) ----
+                    // ---- RGB565 format (3 bytes total) ----
                     bytes.Add(count);  // RLE count
                     bytes.Add(R);      // R
                     bytes.Add(G);      // G
