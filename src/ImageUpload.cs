@@ -134,7 +134,7 @@ public class ImageUpload : MonoBehaviour
     private byte NextSeq()
     {
         txSeq++;
-        if (txSeq == 0) txSeq = 1;          // ✅ avoid 0 forever
+        if (txSeq == 0) txSeq = 1;          // avoid 0 forever
         return txSeq;
     }
 
